@@ -1091,7 +1091,7 @@ namespace EasyUploader.Client {
                         {
                             // bajty
                             img = FbClient.Coalesce<byte[]>(img_row[field_name], null);
-                            if (img != null)
+                            if (img != null && img.Length > 0)
                             {
                                 product.images.Add(img);
                             }
