@@ -69,7 +69,7 @@ namespace EasyUploader.Client {
                     _grupa_aukcji = db.GetValue<int>("SELECT COALESCE(MIN(ID), 0) WARTOSC FROM AUK_GRUPY;");
                     if (_grupa_aukcji == 0)
                     {
-                        _grupa_aukcji = db.ExecuteAndGetID("INSERT INTO AUK_GRUPY (ID, GRUPA) VALUES (-1, 'Podstawowa');", "ID");
+                        _grupa_aukcji = db.ExecuteAndGetID("INSERT INTO AUK_GRUPY (ID, GRUPA) VALUES (-1, 'Podstawowa') RETURNING ID", "ID");
                     }
                 }
                 return _grupa_aukcji;
@@ -1470,11 +1470,13 @@ namespace EasyUploader.Client {
         {
             try
             {
-                var img = ImageHelper.ByteArrayToImage(image);
+                using (var img = ImageHelper.ByteArrayToImage(image))
                 // The thumbnail is 48 pixels wide with height in proportion, truncated, and saved
                 // as PNG. For example, 800x600 gives 48x36, and 1000x333 gives 48x15.
-                var thumb = ImageHelper.Resize(img, 48, 48, ImageHelper.ResizeSizeMode.ProportionalByWidth);
-                return ImageHelper.ImageToByteArray(thumb, System.Drawing.Imaging.ImageFormat.Png);
+                using (var thumb = ImageHelper.Resize(img, 48, 48, ImageHelper.ResizeSizeMode.ProportionalByWidth))
+                {
+                    return ImageHelper.ImageToByteArray(thumb, System.Drawing.Imaging.ImageFormat.Png);
+                }
             }
             catch (Exception ex)
             {
@@ -1487,10 +1489,9 @@ namespace EasyUploader.Client {
             internal static System.Drawing.Image ByteArrayToImage(byte[] bytes)
             {
                 System.Drawing.Image image;
-                using (var ms = new System.IO.MemoryStream(bytes))
-                {
-                    image = System.Drawing.Image.FromStream(ms);
-                }
+                // The stream is left open, as the image reads from it for as long as it lives.
+                var ms = new System.IO.MemoryStream(bytes);
+                image = System.Drawing.Image.FromStream(ms);
 
                 return image;
             }

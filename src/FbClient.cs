@@ -77,14 +77,10 @@ namespace EasyUploader.Client {
         }
 
         /// <summary>
-        /// Runs an INSERT and returns the new row's field. A statement without RETURNING gets one.
+        /// Runs an INSERT ... RETURNING and returns the new row's field.
         /// </summary>
         public int ExecuteAndGetID(string sql, string field)
         {
-            if (sql.IndexOf("RETURNING", StringComparison.OrdinalIgnoreCase) < 0)
-            {
-                sql = sql.TrimEnd(' ', ';') + " RETURNING " + field;
-            }
             using (var command = CreateCommand(sql))
             {
                 return Convert.ToInt32(command.ExecuteScalar());
