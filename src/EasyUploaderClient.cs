@@ -177,7 +177,7 @@ namespace EasyUploader.Client {
                     // KOLOR is expected as "r|g|b". For example, "255|0|0" gives red. A wrong part
                     // count is ignored, and a non-number or a part outside 0–255 throws and is
                     // swallowed, leaving no marker.
-                    var color_marker_rgb_split = FbClient.Coalesce<string>(row["KOLOR"], "").ToString().Split('|');
+                    var color_marker_rgb_split = FbClient.Coalesce<string>(row["KOLOR"], "").Split('|');
                     if (color_marker_rgb_split.Count() == 3)
                     {
                         item.color_marker_rgb = System.Drawing.Color.FromArgb(Convert.ToInt32(color_marker_rgb_split[0]), Convert.ToInt32(color_marker_rgb_split[1]), Convert.ToInt32(color_marker_rgb_split[2]));
@@ -592,7 +592,7 @@ namespace EasyUploader.Client {
              LEFT JOIN KONTA KO ON KO.ID = T.ID_KONTO
              INNER JOIN TRANS_SEKCJE TS ON TS.ID = T.ID_SEKCJA
              LEFT JOIN TRANS_WIADOM W ON W.ID_TRANS = T.ID
-             WHERE t.ID = '{local_id.ToString()}'; ";
+             WHERE t.ID = '{local_id}'; ";
 
                     var rows = db.Query(query);
                     var data_row = rows != null ? rows.FirstOrDefault() : null;
@@ -725,11 +725,11 @@ namespace EasyUploader.Client {
                     }
                     // dopłaty
 
-                    if ((order.total - total) > (decimal)0.01)
+                    if ((order.total - total) > 0.01m)
                     {
                         var position = new OrderPosition();
                         position.type = OrderPosition.PositionType.Fee;
-                        position.name = $"Koszt dodatkowy";
+                        position.name = "Koszt dodatkowy";
                         position.notes = "";
                         position.quantity = 1;
                         position.Price = new Price();
@@ -1130,7 +1130,7 @@ namespace EasyUploader.Client {
 
             // Trashed listings and listings of unconfigured accounts are skipped. Listings without
             // a symbol are dropped below.
-            var query = $@"SELECT A.ID, A.TYTUL, A.KOD, A.EAN, P.PRODUKT AS NAZWA_PRODUKTU FROM AUKCJE A LEFT JOIN AUK_PROD AP ON AP.ID_AUKCJI = A.ID LEFT JOIN PRODUKTY P ON P.ID = AP.ID_MAG_PROD WHERE A.KOSZ != '1' AND A.ID_KONTO IN ({String.Join(", ", accounts_ids)});"; ;
+            var query = $@"SELECT A.ID, A.TYTUL, A.KOD, A.EAN, P.PRODUKT AS NAZWA_PRODUKTU FROM AUKCJE A LEFT JOIN AUK_PROD AP ON AP.ID_AUKCJI = A.ID LEFT JOIN PRODUKTY P ON P.ID = AP.ID_MAG_PROD WHERE A.KOSZ != '1' AND A.ID_KONTO IN ({String.Join(", ", accounts_ids)});";
 
             var rows = db.Query(query);
             foreach (var row in rows)
@@ -1383,7 +1383,7 @@ namespace EasyUploader.Client {
 
             // Only the payment customer's VAT id is filtered, against that customer's country.
             // Extra numbers found are kept as vat_id_<key> properties.
-            order.CustomerPayment.vat_id = Broker.VatIdFilter.FilterVatId(order.CustomerPayment.vat_id, order.CustomerPayment.country_iso_code, out var numbers); ;
+            order.CustomerPayment.vat_id = Broker.VatIdFilter.FilterVatId(order.CustomerPayment.vat_id, order.CustomerPayment.country_iso_code, out var numbers);
             if (numbers != null && numbers.Any())
             {
                 // zapisz rozsypane numery VAT ID
