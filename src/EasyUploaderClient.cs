@@ -410,8 +410,7 @@ namespace EasyUploader.Client {
                 throw new Exception("Błąd zapisu do bazy: " + ex.Message, ex);
             }
 
-            var result = $"{String.Join(", ", new_auction_ids.Select(id => $"A {id}"))}, P {new_stock_id}";
-            return result;
+            return $"{String.Join(", ", new_auction_ids.Select(id => $"A {id}"))}, P {new_stock_id}";
         }
 
         private IEnumerable<int> GetConfiguredAccountIds()
@@ -983,8 +982,7 @@ namespace EasyUploader.Client {
                 doc.LoadXml(xml);
             }
 
-            string jsonText = Newtonsoft.Json.JsonConvert.SerializeXmlNode(doc);
-            return jsonText;
+            return JsonConvert.SerializeXmlNode(doc);
         }
 
         private string JsonToXml(string json)
@@ -997,9 +995,7 @@ namespace EasyUploader.Client {
                 {
                     return "<S></S>";
                 }
-                XDocument xd = JsonConvert.DeserializeXNode(json);
-                string xml = xd.ToString(SaveOptions.DisableFormatting);
-                return xml;
+                return JsonConvert.DeserializeXNode(json).ToString(SaveOptions.DisableFormatting);
             }
             catch (Exception ex)
             {
@@ -1488,12 +1484,9 @@ namespace EasyUploader.Client {
         {
             internal static System.Drawing.Image ByteArrayToImage(byte[] bytes)
             {
-                System.Drawing.Image image;
                 // The stream is left open, as the image reads from it for as long as it lives.
                 var ms = new System.IO.MemoryStream(bytes);
-                image = System.Drawing.Image.FromStream(ms);
-
-                return image;
+                return System.Drawing.Image.FromStream(ms);
             }
 
             internal static byte[] ImageToByteArray(System.Drawing.Image img, System.Drawing.Imaging.ImageFormat imageFormat)
@@ -1526,8 +1519,7 @@ namespace EasyUploader.Client {
                     decimal ratio = (decimal)w / size.Width;
                     h = (int)(size.Height * ratio);
                 }
-                Bitmap bitmap = new Bitmap(img, new Size(w, h));
-                return bitmap;
+                return new Bitmap(img, new Size(w, h));
             }
         }
 
