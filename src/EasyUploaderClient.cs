@@ -123,10 +123,10 @@ namespace EasyUploader.Client {
             var accounts_ids = GetConfiguredAccountIds();
             // An empty status list becomes -1 so the IN clause stays valid SQL. The query then
             // matches only rows in section -1.
-            List<int> ints = order_statuses.Select(o => Convert.ToInt32(o)).ToList();
-            if (!ints.Any())
+            List<int> status_ids = order_statuses.Select(o => Convert.ToInt32(o)).ToList();
+            if (!status_ids.Any())
             {
-                ints.Add(-1);
+                status_ids.Add(-1);
             }
 
             var query = $@"SELECT {(limit > 0 ? "FIRST " + limit.ToString() : "")} T.ID, ROUND(T.KWOTA, 2) AS KWOTA, T.NR_AUKCJI, T.DATA_ZAKUPU, K.LOGIN, T.ILOSC, IDO.ORDER_ID, IDO.DOKUMENT, (CASE WHEN CHAR_LENGTH(TWP.DATA_WPLATY) > 0 AND TWP.FORMA_WPLATY = 'PayU' THEN 1 ELSE 0 END) AS OPLACONE, (CASE WHEN CHAR_LENGTH(TK.KL_LOGIN) < 1 THEN 'Zamówienie ręczne' ELSE TK.KL_LOGIN END) AS KL_LOGIN, T.KOLOR, TWP.FORMA_WPLATY, TWP.NR_FVAT,
@@ -137,7 +137,7 @@ namespace EasyUploader.Client {
                  INNER JOIN TRANS_SEKCJE TS ON TS.ID = T.ID_SEKCJA
                  LEFT JOIN TRANS_WPLATA TWP ON TWP.ID_TRANS = T.ID
                  LEFT JOIN TRANS_WIADOM TW ON TW.ID_TRANS = T.ID
-                 LEFT JOIN ZZZ_SOLVONIX_PO IDO ON IDO.ORDER_ID = T.ID WHERE T.KOSZ='0' AND T.GRUPA_UKRYJ = 0 AND T.ID_SEKCJA IN ({String.Join(", ", ints)}) AND T.ID_KONTO IN ({String.Join(", ", accounts_ids)}) ORDER BY T.ID DESC;";
+                 LEFT JOIN ZZZ_SOLVONIX_PO IDO ON IDO.ORDER_ID = T.ID WHERE T.KOSZ='0' AND T.GRUPA_UKRYJ = 0 AND T.ID_SEKCJA IN ({String.Join(", ", status_ids)}) AND T.ID_KONTO IN ({String.Join(", ", accounts_ids)}) ORDER BY T.ID DESC;";
 
             var rows = db.Query(query);
             foreach (var row in rows)
@@ -381,8 +381,8 @@ namespace EasyUploader.Client {
                     var auction_id = db.ExecuteAndGetID(auction_sql, "ID");
                     new_auction_ids.Add(auction_id);
 
-                    var dict2 = new Dictionary<string, object> { { "ID_AUKCJI", auction_id }, { "ID_MAG_PROD", new_stock_id }, { "ID_MAG_SZAB", 0 }, { "SZAB_TYTUL", "" } };
-                    db.Execute("INSERT INTO AUK_PROD " + FbClient.DictionaryToInsertValues(dict2));
+                    var auction_product_row = new Dictionary<string, object> { { "ID_AUKCJI", auction_id }, { "ID_MAG_PROD", new_stock_id }, { "ID_MAG_SZAB", 0 }, { "SZAB_TYTUL", "" } };
+                    db.Execute("INSERT INTO AUK_PROD " + FbClient.DictionaryToInsertValues(auction_product_row));
 
                     //AUK_OBJ_XML
                     db.Execute(string.Format("INSERT INTO AUK_OBJ_XML (ID_AUKCJI, CENNIK, DOD_PARAM, WARIANTY, KAT_ALL_PARAMS) VALUES ({0}, '', '', '', '')", auction_id));
@@ -1011,8 +1011,8 @@ namespace EasyUploader.Client {
         private Product GetProduct(long product_id, bool include_descriptions, bool include_images)
         {
             var query = $"SELECT A.ID, A.ID_GRUPA, A.NR_AUKCJI, A.KAT_ALL_TXT, A.TYTUL, A.KOD, A.EAN, A.LICZBA, A.CENA_KT, AO.NOWY_OPIS, AG.GRUPA, P.WAGA, P.STAWKA_VAT, P.PRODUKT AS NAZWA_PRODUKTU FROM AUKCJE A LEFT JOIN AUK_OPISY AO ON AO.ID_AUKCJI = A.ID LEFT JOIN AUK_GRUPY AG ON AG.ID = A.ID_GRUPA LEFT JOIN AUK_PROD AP ON AP.ID_AUKCJI = A.ID LEFT JOIN PRODUKTY P ON P.ID = AP.ID_MAG_PROD" + $" WHERE A.ID = '{product_id}';";
-            var r = db.Query(query);
-            var row = r.FirstOrDefault();
+            var rows = db.Query(query);
+            var row = rows.FirstOrDefault();
 
             if (row == null)
             {
@@ -1387,9 +1387,9 @@ namespace EasyUploader.Client {
                 {
                     order.ExtendedProperties = new Dictionary<string, object>();
                 }
-                foreach (var kpv in numbers)
+                foreach (var number in numbers)
                 {
-                    order.ExtendedProperties[$"vat_id_{kpv.Key:F}"] = kpv.Value;
+                    order.ExtendedProperties[$"vat_id_{number.Key:F}"] = number.Value;
                 }
             }
         }
@@ -1400,14 +1400,14 @@ namespace EasyUploader.Client {
             lastname = "";
             // The first word becomes the first name and the rest the last name. For example, "A B
             // C" gives "A" and "B C". An empty string gives two empty parts.
-            string[] tab = fullname.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            if (tab.Count() > 0)
+            string[] words = fullname.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Count() > 0)
             {
-                firstname = tab[0];
+                firstname = words[0];
             }
-            if (tab.Count() > 1)
+            if (words.Count() > 1)
             {
-                lastname = String.Join(" ", tab.Skip(1));
+                lastname = String.Join(" ", words.Skip(1));
             }
         }
 
@@ -1435,17 +1435,17 @@ namespace EasyUploader.Client {
             {
                 // The system catalog is checked so the table and the later DOKUMENT column are
                 // each created only when missing. A table without DOKUMENT gets the column added.
-                var table_sql = db.GetValue<string>("SELECT 1 FROM rdb$relations WHERE rdb$relation_name = 'ZZZ_SOLVONIX_PO'");
-                if (table_sql != "1")
+                var table_exists = db.GetValue<string>("SELECT 1 FROM rdb$relations WHERE rdb$relation_name = 'ZZZ_SOLVONIX_PO'");
+                if (table_exists != "1")
                 {
                     db.Execute("CREATE TABLE ZZZ_SOLVONIX_PO (order_id INTEGER NOT NULL, ts VARCHAR(50) DEFAULT CURRENT_TIMESTAMP)");
                     db.Execute("CREATE ASC INDEX ida_order_id ON ZZZ_SOLVONIX_PO COMPUTED BY (order_id);");
                 }
 
                 // nr dokumentu 
-                var mam_document_sql = db.GetValue<string>("SELECT 1 FROM RDB$RELATION_FIELDS WHERE RDB$RELATION_NAME = 'ZZZ_SOLVONIX_PO' AND RDB$FIELD_NAME = 'DOKUMENT'");
+                var document_exists = db.GetValue<string>("SELECT 1 FROM RDB$RELATION_FIELDS WHERE RDB$RELATION_NAME = 'ZZZ_SOLVONIX_PO' AND RDB$FIELD_NAME = 'DOKUMENT'");
 
-                if (mam_document_sql != "1")
+                if (document_exists != "1")
                 {
                     db.Execute("ALTER TABLE ZZZ_SOLVONIX_PO ADD DOKUMENT VARCHAR(150) DEFAULT NULL;");
                 }
